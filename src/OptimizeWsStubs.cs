@@ -98,9 +98,9 @@ namespace SdkUtil
       args[0] = Regex.Replace(args[0], STR_FS, STR_BS);
       args[0] = Path.GetFullPath(args[0]);
 
-      // After GetFullPath the path is rooted and always holds a backslash, so LastIndexOf never
-      // returns -1 here.
-      string destDir = args[0].Substring(0, args[0].LastIndexOf(CHR_BS));
+      // After GetFullPath the path is rooted and holds the platform's directory separator ('/'
+      // under Mono, '\\' on Windows), so LastIndexOf never returns -1 here.
+      string destDir = args[0].Substring(0, args[0].LastIndexOf(Path.DirectorySeparatorChar));
       // Is output directory invalid?
       if (!Directory.Exists(destDir))
       {
@@ -110,7 +110,7 @@ namespace SdkUtil
       }
 
       // Can we write to the output directory?
-      string fileName = args[0].Substring(args[0].LastIndexOf(CHR_BS) + 1);
+      string fileName = args[0].Substring(args[0].LastIndexOf(Path.DirectorySeparatorChar) + 1);
       // The temporary output sits next to the input, which lets the later File.Move stay in the
       // same directory.
       _destFilename = destDir + STR_BS + fileName + STR_EXT_TMP;
@@ -256,25 +256,24 @@ namespace SdkUtil
         }
         writeSW = null;
         writeFS = null;
-        // The finally block always runs, even when the catch has returned. So the original is
-        // moved to filename.bak.<ticks> and replaced by the .tmp output on failure too, and the
-        // .tmp may be partial.
-        string backupFilename = filename + ".bak." + DateTime.Now.Ticks.ToString();
-        try
-        {
-          // The original must be moved aside first, because File.Move fails when the target name
-          // already exists.
-          File.Move(orgStubs, backupFilename);
-          File.Move(_destFilename, orgStubs);
-        }
-        catch (Exception exc)
-        {
-          Console.Out.Write("Caught exception : " + exc.GetType().ToString());
-          Console.Out.WriteLine(" renaming optimized stubs for: " + filename);
-          Console.Out.WriteLine();
-          Console.Out.Write("Message: " + exc.Message + " From: " + exc.Source);
-          Console.Out.WriteLine(" StackTrace: " + exc.StackTrace);
-        }
+      }
+      // Only a stub written in full gets here: the catch returns on failure, and the original
+      // stays in place.
+      string backupFilename = filename + ".bak." + DateTime.Now.Ticks.ToString();
+      try
+      {
+        // The original must be moved aside first, because File.Move fails when the target name
+        // already exists.
+        File.Move(orgStubs, backupFilename);
+        File.Move(_destFilename, orgStubs);
+      }
+      catch (Exception exc)
+      {
+        Console.Out.Write("Caught exception : " + exc.GetType().ToString());
+        Console.Out.WriteLine(" renaming optimized stubs for: " + filename);
+        Console.Out.WriteLine();
+        Console.Out.Write("Message: " + exc.Message + " From: " + exc.Source);
+        Console.Out.WriteLine(" StackTrace: " + exc.StackTrace);
       }
     } 
 

@@ -60,7 +60,7 @@ namespace SdkUtil
 
     // Replace C#
     private const string STR_CS_REPLACE =
-      @"$` " + STR_ML_COMMENT_BEGIN + "$&" + STR_ML_COMMENT_END + " $'";
+      STR_ML_COMMENT_BEGIN + "$&" + STR_ML_COMMENT_END;
 
     // Backup File Extension
     private const string STR_EXT_BAK = ".bak";

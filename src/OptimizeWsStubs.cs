@@ -259,7 +259,7 @@ namespace SdkUtil
       }
       // Only a stub written in full gets here: the catch returns on failure, and the original
       // stays in place.
-      string backupFilename = filename + ".bak." + DateTime.Now.Ticks.ToString();
+      string backupFilename = filename + STR_EXT_BAK + "." + DateTime.Now.Ticks.ToString();
       try
       {
         // The original must be moved aside first, because File.Move fails when the target name

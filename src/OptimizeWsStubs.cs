@@ -149,7 +149,6 @@ namespace SdkUtil
     private void OptimizeStubs(string[] args)
     {
       string filename  = args[0];
-      string orgStubs  = filename;
       string assemblyName = args[1];
       FileStream readFS = null;
       StreamReader readSR = null;
@@ -178,8 +177,6 @@ namespace SdkUtil
         // "Foo.XmlSerializers")].
         string serializerAssemblyDecl =
           STR_4SPACES + STR_SERIALIZER_PREFIX + assemblyName + STR_SERIALIZER_SUFFIX;
-
-        string replacement = "";
 
         line = readSR.ReadLine();
 
@@ -213,8 +210,7 @@ namespace SdkUtil
               serializerPresent = true;
             }
 
-            replacement = Regex.Replace(line, STR_CS_FIND, STR_CS_REPLACE);
-            writeSW.WriteLine(replacement);
+            writeSW.WriteLine(Regex.Replace(line, STR_CS_FIND, STR_CS_REPLACE));
           }
           else
           {
@@ -264,8 +260,8 @@ namespace SdkUtil
       {
         // The original must be moved aside first, because File.Move fails when the target name
         // already exists.
-        File.Move(orgStubs, backupFilename);
-        File.Move(_destFilename, orgStubs);
+        File.Move(filename, backupFilename);
+        File.Move(_destFilename, filename);
       }
       catch (Exception exc)
       {

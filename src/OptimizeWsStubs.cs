@@ -284,12 +284,12 @@ namespace SdkUtil
       OptimizeWSStubs optimizer = new OptimizeWSStubs();
       try
       {
-        // HasParamErrors also rewrites args[0] to a full backslash path and sets _destFilename.
+        // HasParamErrors also rewrites args[0] to a full path and sets _destFilename.
         // OptimizeStubs depends on both.
         if (!optimizer.HasParamErrors(args))
         {
-            optimizer.OptimizeStubs(args);
-          }
+          optimizer.OptimizeStubs(args);
+        }
       }
       catch
       {
